@@ -1,0 +1,14 @@
+using System;
+
+
+namespace WebsocketConnection.Signaling
+{
+    [Serializable]
+    public enum OS_Type : byte
+    {
+        Windows = 0x00,
+        Android = 0x01,
+        IOS = 0x02,
+        None = 0xff
+    }
+}

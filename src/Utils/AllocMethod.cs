@@ -1,0 +1,8 @@
+namespace WebsocketConnection.Utils
+{
+    internal enum AllocMethod
+    {
+        HGlobal,
+        CoTaskMem
+    };
+}

@@ -1,0 +1,8 @@
+namespace WebsocketConnection.Utils
+{
+    internal enum UIContext
+    {
+        Execute,
+        Install
+    };
+}

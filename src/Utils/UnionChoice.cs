@@ -1,0 +1,11 @@
+namespace WebsocketConnection.Utils
+{
+    internal enum UnionChoice
+    {
+        File = 1,
+        Catalog,
+        Blob,
+        Signer,
+        Cert
+    };
+}

@@ -980,7 +980,7 @@ namespace WebsocketConnection
                     ["CmdUrl"] = $"{_URL}/wscmd/stunserver"
                 };
 
-                var stunServerJson = DLLMethodManager.BRIVERIADisposableBindCMD((int)BRIVERIABindCMD.GetData, jObject.ToString(Formatting.None));
+                var stunServerJson = DLLMethodManager.BRIVERIADisposableBindCMD((int)DLLMethodManager.DisposableBindCommand.GetStunServer, jObject.ToString(Formatting.None));
                 if (stunServerJson == null) stunServerJson = string.Empty;
 
                 if (stunServerJson != string.Empty)

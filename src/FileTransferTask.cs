@@ -1,5 +1,3 @@
-using WebsocketConnection.TransferHandler.UDT;
-using WebSocketSharp.UdtWrapper;
 using System;
 using System.Linq;
 using System.Net.Sockets;
@@ -8,7 +6,7 @@ using Newtonsoft.Json.Linq;
 using System.Threading.Tasks;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
-using WebsocketConnection.TransferHandler.TCP;
+using WebsocketConnection.Signaling;
 
 namespace WebsocketConnection
 {
@@ -189,13 +187,13 @@ namespace WebsocketConnection
                                         AppVersion = _localDeviceInfo.appVersion,
                                         ConnectionMethod = _udtProxy != null ? (int)Signal_ConnectionMethod.P2P : (int)Signal_ConnectionMethod.WebSocket,
                                         SenderDeviceId = _localDeviceInfo.deviceId,
-                                        SenderNatType = _p2pInfo != null ? _p2pInfo.natType : (int)Signaling_NATType.Unknown,
+                                        SenderNatType = _p2pInfo != null ? _p2pInfo.natType : (int)STUN_NatType.Unknown,
                                         SenderNICount = _p2pInfo != null ? _p2pInfo.niCount : (int)Signaling_NIC.Unknown,
                                         ReceiverDeviceId = _targetDeviceInfo.DeviceId,
-                                        ReceiverNatType = _targetP2pInfo != null ? _targetP2pInfo.natType : (int)Signaling_NATType.Unknown,
+                                        ReceiverNatType = _targetP2pInfo != null ? _targetP2pInfo.natType : (int)STUN_NatType.Unknown,
                                         ReceiverNICount = _targetP2pInfo != null ? _targetP2pInfo.niCount : (int)Signaling_NIC.Unknown,
-                                        SenderNIType = _p2pInfo != null ? _p2pInfo.niType : (int)Signaling_NIType.Unknown,
-                                        ReceiverNIType = _targetP2pInfo != null ? _targetP2pInfo.niType : (int)Signaling_NIType.Unknown,
+                                        SenderNIType = _p2pInfo != null ? _p2pInfo.niType : (int)NetworkInterfaceType.Unknown,
+                                        ReceiverNIType = _targetP2pInfo != null ? _targetP2pInfo.niType : (int)NetworkInterfaceType.Unknown,
                                         IsDebug = GlobalVariable.isDebugLog,
                                         RecordID = System.Guid.NewGuid().ToString(),
                                         Recorder = (int)Recoder_Type.FileTransferTask,
@@ -1085,7 +1083,7 @@ namespace WebsocketConnection
                 LogManager.Log("SignalingSender create fatal exception occured: " + ex.Message, LogManager.LogLevel.Exception);
                 // OR keeps reasons recorded earlier. For example, a Fail of 2 with FatalException
                 // 8 becomes 10.
-                _p2pReasonCollection.Fail = _p2pReasonCollection.Fail | (int)Signaling_Reason.FatalException;
+                _p2pReasonCollection.Fail = (byte)(_p2pReasonCollection.Fail | (int)Signaling_Reason.FatalException);
                 _p2pReasonCollection.Exception = ex.ToString();
                 if (_signalingSender != null)
                 {
@@ -1175,7 +1173,7 @@ namespace WebsocketConnection
                     ["CmdUrl"] = (_currentServerURL + "/wscmd/signalinginfo"),
                     ["DataContent"] = signalingInfoJson
                 };
-                var response = DLLMethodManager.BRIVERIADisposableBindCMD((int)CMD_TYPE.POST, jObject.ToString(Formatting.None));
+                var response = DLLMethodManager.BRIVERIADisposableBindCMD((int)DLLMethodManager.DisposableBindCommand.Signalinginfo, jObject.ToString(Formatting.None));
                 LogManager.Log("SendSignalinginfo [" + response + "]", LogManager.LogLevel.Always);
 
                 // A response that is not JSON throws here and is only logged.

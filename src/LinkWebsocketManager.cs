@@ -1,10 +1,7 @@
-using LinkOVSCommon.Algorithm;
-using WebsocketConnection.Device;
 using WebsocketConnection.Utils;
 using System.Reflection;
 using System;
 using System.IO;
-using LinkOVSCommon;
 
 namespace WebsocketConnection
 {

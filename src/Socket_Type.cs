@@ -3,8 +3,9 @@ namespace WebsocketConnection
     public enum Socket_Type : byte
     {
         None = 0x00,
-        Websocket = 0x01,
-        P2p = 0x02,
-        WiFiDirect = 0x03
+        WebSocket = 0x01,
+        Udt = 0x02,
+        WIFIDirect = 0x03,
+        Both = 0x04
     }
 }

@@ -18,6 +18,15 @@ namespace WebsocketConnection
         LocalSocketType = 0x08,
         TargetSocketType = 0x09,
 
+        Signaling = 0x0A,
+        BindSuccess = 0x0B,
+        FunctionWaitingTransfering = 0x0C,
+        ConnectToDevice = 0x0D,
+        ConnectionCheck = 0x0E,
+        ConnectionConfirm = 0x0F,
+        Transfering = 0x10,
+        TaskStop = 0x11,
+
         Closed = 0x14,
         Error = 0x15,
         StopRefresh = 0x16,

@@ -1,8 +1,3 @@
-using LinkOVSCommon;
-using RemoteConnectivityShared.IceConnector;
-using RemoteConnectivityShared.Frame;
-using RemoteConnectivityShared.Messages;
-using RemoteConnectivityShared.PeerConnectionClient;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using LumiSoft.Net.Media.Codec.Audio;
 using LumiSoft.Net.STUN.Message;
 using System;
 using System.Diagnostics;

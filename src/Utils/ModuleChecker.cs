@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using System.Collections.Generic;
-using LinkOVSCommon;
 
 namespace WebsocketConnection.Utils
 {

@@ -101,7 +101,7 @@ namespace WebsocketConnection.Utils
             if (dwUnionChoice == UnionChoice.File)
             {
                 WINTRUST_FILE_INFO info = new WINTRUST_FILE_INFO();
-                Marshal.PtrToStructure(pFileInfo, info);
+                info = (WINTRUST_FILE_INFO)Marshal.PtrToStructure(pFileInfo, typeof(WINTRUST_FILE_INFO));
                 info.Dispose();
                 Marshal.DestroyStructure(pFileInfo, typeof(WINTRUST_FILE_INFO));
             }

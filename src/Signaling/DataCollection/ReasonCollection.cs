@@ -66,4 +66,28 @@ namespace WebsocketConnection.Signaling.DataCollection
             Accept = 0x10
         }
     }
+
+    /// <summary>
+    /// The sender's failure bits under the names SignalingSender sets them by.
+    /// </summary>
+    static class ReasonFail
+    {
+        public const byte NotLocalIp = (byte)SenderEnum.Fail.GetLocalIP;
+        public const byte NotPublicIp = (byte)SenderEnum.Fail.GetStun;
+        public const byte PunchFail = (byte)SenderEnum.Fail.UDP;
+        public const byte LocalIpFail = (byte)SenderEnum.Fail.UDT;
+        public const byte ExceptionBit = (byte)SenderEnum.Fail.Exception;
+    }
+
+    /// <summary>
+    /// The sender's success bits under the names SignalingSender sets them by.
+    /// </summary>
+    static class ReasonSuccess
+    {
+        public const byte LocalIp = (byte)SenderEnum.Success.Local;
+        public const byte ConnectPunch = (byte)SenderEnum.Success.PunchAndConnect;
+        public const byte AcceptPunch = (byte)SenderEnum.Success.PunchAndAccept;
+        public const byte ConnectNotPunch = (byte)SenderEnum.Success.Connect;
+        public const byte AcceptNotPunch = (byte)SenderEnum.Success.Accept;
+    }
 }

@@ -4,7 +4,7 @@ using System;
 namespace WebsocketConnection.Signaling
 {
     [Serializable]
-    public enum OS_Type : byte
+    public enum Signal_OS : byte
     {
         Windows = 0x00,
         Android = 0x01,

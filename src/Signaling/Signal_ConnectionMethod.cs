@@ -3,7 +3,7 @@ using System;
 namespace WebsocketConnection.Signaling
 {
     [Serializable]
-    public enum ConnectionType : byte
+    public enum Signal_ConnectionMethod : byte
     {
         /// <summary>
         /// P2P Direct Connect
@@ -12,7 +12,7 @@ namespace WebsocketConnection.Signaling
         /// <summary>
         /// Relayed through Server
         /// </summary>
-        Relay = 0x01,
+        WebSocket = 0x01,
         /// <summary>
         /// ConnectionType is not set
         /// </summary>

@@ -1,0 +1,7 @@
+namespace WebsocketConnection
+{
+    public enum FunctionalityType
+    {
+        WiFiDirectOnly = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebsocketConnection.Signaling
+{
+    public enum Signaling_NIC : byte
+    {
+        Unknown = 0x00
+    }
+}

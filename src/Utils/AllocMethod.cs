@@ -1,8 +1,0 @@
-namespace WebsocketConnection.Utils
-{
-    internal enum AllocMethod
-    {
-        HGlobal,
-        CoTaskMem
-    };
-}

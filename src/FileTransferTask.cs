@@ -213,8 +213,10 @@ namespace WebsocketConnection
                                         signalingInfo.SenderFailReason = _p2pReasonCollection.Fail;
                                         signalingInfo.ReceiverFailReason = _p2pTargetFailReason;
 
-                                        signalingInfo.udtConnectTime = _signalingSender._udtConnectTime;
-                                        signalingInfo.udpPunchTime = _signalingSender._udpPunchTime;
+                                        // The websocket fallback has released the signaling
+                                        // sender by now, and then no times are known.
+                                        signalingInfo.udtConnectTime = _signalingSender?._udtConnectTime ?? 0;
+                                        signalingInfo.udpPunchTime = _signalingSender?._udpPunchTime ?? 0;
                                     }
 
                                     var signalingInfoJson = JsonSerializerRelay.ToJSON(signalingInfo);

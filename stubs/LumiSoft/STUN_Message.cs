@@ -19,7 +19,7 @@ namespace LumiSoft.Net.STUN.Message
         private const int MappedAddressAttribute = 0x0001, XorMappedAddressAttribute = 0x0020;
 
         public STUN_MessageType Type { get; set; } = STUN_MessageType.BindingRequest;
-        public byte[] TransactionID { get; private set; } = new byte[12];
+        public byte[] TransactionID { get; set; } = new byte[12];
         public IPEndPoint MappedAddress { get; set; }
 
         public STUN_Message()

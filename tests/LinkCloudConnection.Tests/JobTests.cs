@@ -133,6 +133,10 @@ namespace LinkCloudConnection.Tests
             // The sender has dropped its relay channel, so these bytes can only cross by UDT.
             Link.AssertForwards(sender, receiver, new string('p', 5000));
             Link.AssertForwards(receiver, sender, "p2p back");
+
+            var info = PostedInfo(sender);
+            Assert.Equal((int)WebsocketConnection.Signaling.Signal_ConnectionMethod.P2P, (int)info["ConnectionMethod"]);
+            Assert.NotEqual(0, (int)info["SuccessReason"]);
         }
 
         [Fact]
@@ -141,13 +145,7 @@ namespace LinkCloudConnection.Tests
             var (sender, receiver) = _link.Pair();
             StartBoth(sender, receiver, Socket_Type.WebSocket, 0);
 
-            JObject info = null;
-            for (int i = 0; i < 100 && info == null; i++, Thread.Sleep(100))
-                info = File.ReadAllLines(_link.PostFile).Select(JObject.Parse)
-                    .Where(post => ((string)post["CmdUrl"]).EndsWith("/wscmd/signalinginfo"))
-                    .Select(post => JObject.Parse((string)post["DataContent"]))
-                    .FirstOrDefault(data => (string)data["SenderDeviceId"] == sender.DeviceId);
-            Assert.NotNull(info);
+            var info = PostedInfo(sender);
             Assert.Equal(receiver.DeviceId, (string)info["ReceiverDeviceId"]);
             Assert.Equal((int)WebsocketConnection.Signaling.Signal_ConnectionMethod.WebSocket, (int)info["ConnectionMethod"]);
         }
@@ -180,6 +178,29 @@ namespace LinkCloudConnection.Tests
             }
             Assert.Equal(0, _link.Command(Cmd.SendStartSendType, 70, "{\"RequestId\":1,\"StartSendType\":1,\"wifidirectFailReason\":0}").Result);
             Assert.False(((System.Collections.IDictionary)_link.GetField("_cmdMap")).Contains(Cmd.UnknownCmd));
+        }
+
+        [Fact]
+        public void SignalingInfo_CutsLongTextFieldsTo16Characters()
+        {
+            var info = new WebsocketConnection.Signaling.SignalingInfo { ModelName = new string('m', 20), AppVersion = "1.2" };
+            Assert.Equal(new string('m', 16), info.ModelName);
+            Assert.Equal("1.2", info.AppVersion);
+        }
+
+        /// <summary>
+        /// The statistics the cloud API stand-in received for this sender.
+        /// </summary>
+        private JObject PostedInfo(Peer sender)
+        {
+            JObject info = null;
+            for (int i = 0; i < 100 && info == null; i++, Thread.Sleep(100))
+                info = File.ReadAllLines(_link.PostFile).Select(JObject.Parse)
+                    .Where(post => ((string)post["CmdUrl"]).EndsWith("/wscmd/signalinginfo"))
+                    .Select(post => JObject.Parse((string)post["DataContent"]))
+                    .FirstOrDefault(data => (string)data["SenderDeviceId"] == sender.DeviceId);
+            Assert.NotNull(info);
+            return info;
         }
 
         /// <summary>

@@ -38,8 +38,8 @@ namespace WebsocketConnection.Utils
             using (WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty))
             using (UnmanagedPointer guidPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))), AllocMethod.HGlobal))
             using (UnmanagedPointer wvtDataPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
+            using (WINTRUST_DATA wvtData = new WINTRUST_DATA(fileInfo))
             {
-                WINTRUST_DATA wvtData = new WINTRUST_DATA(fileInfo);
                 IntPtr pGuid = (IntPtr)guidPtr;
                 IntPtr pWVTData = (IntPtr)wvtDataPtr;
                 // A handle value of -1 means no window, so WinVerifyTrust shows no UI.
@@ -47,9 +47,9 @@ namespace WebsocketConnection.Utils
                 Marshal.StructureToPtr(wintrust_action_generic_verify_v2, pGuid, true);
                 Marshal.StructureToPtr(wvtData, pWVTData, true);
                 result = WinVerifyTrust(pStateData, pGuid, pWVTData);
-                // A second call with StateAction.Close releases the state data the verify call
-                // allocated; only the first result is returned.
-                wvtData.dwStateAction = StateAction.Close;
+                // A second call with StateAction.Close, written into the native copy that holds the
+                // state data the verify call allocated, releases it; only the first result is returned.
+                Marshal.WriteInt32(pWVTData, (int)Marshal.OffsetOf(typeof(WINTRUST_DATA), nameof(WINTRUST_DATA.dwStateAction)), (int)StateAction.Close);
                 WinVerifyTrust(pStateData, pGuid, pWVTData);
             }
             return result;
@@ -66,9 +66,9 @@ namespace WebsocketConnection.Utils
         {
             var exeCert = asm.GetModules().First().GetSignerCertificate();
 
-            // Requires both the subject text and a serial number in CaSN_List; an unsigned module
-            // yields null and fails.
-            if (exeCert != null && exeCert.Subject.Contains(CASubject) && CaSN_List.Contains(exeCert.GetSerialNumberString()))
+            // Requires a valid signature, then both the subject text and a serial number in
+            // CaSN_List; an unsigned module yields null and fails.
+            if (exeCert != null && IsTrusted(asm.Location) && exeCert.Subject.Contains(CASubject) && CaSN_List.Contains(exeCert.GetSerialNumberString()))
             {
                 return true;
             }

@@ -5,12 +5,9 @@ namespace WebsocketConnection.Signaling
 	/// <summary>
 	/// Combine multiple device information
 	/// </summary>
+	[ProtoContract]
 	public class DeviceInfo
 	{
-		/// <summary>
-		/// Without a ProtoContract attribute on this class, protobuf-net may not apply these member
-		/// numbers unless the type is configured elsewhere.
-		/// </summary>
 		[ProtoMember(1)]
 		public Identity DeviceIdentity { get; set; }
 

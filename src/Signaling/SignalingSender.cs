@@ -153,6 +153,8 @@ namespace WebsocketConnection.Signaling
             try
             {
                 _signalingCTS = new CancellationTokenSource();
+                _isLocalPunched = false;
+                _serverNewEndPoint = null;
 
                 _socket = localInfo.socket;
                 if (!string.IsNullOrEmpty(localInfo.localIP))
@@ -488,6 +490,10 @@ namespace WebsocketConnection.Signaling
                 _isPunched = false;
                 return _isPunched;
             }
+            finally
+            {
+                receiveTimeoutSource.Dispose();
+            }
         }
 
         private void ClosePunchTimer()
@@ -615,7 +621,7 @@ namespace WebsocketConnection.Signaling
                     {
                         //接受endpoint是public還是其他, 關掉punch connection
                         ClosePunchTimer();
-                        ServerEndPoint = _serverNewEndPoint != null ? _serverNewEndPoint : _serverPublicEndPoint;
+                        ServerEndPoint = useLocal ? _serverLocalEndPoint : _serverNewEndPoint != null ? _serverNewEndPoint : _serverPublicEndPoint;
                         _isAccepted = true;
                         if (punchResult)
                         {
@@ -656,7 +662,7 @@ namespace WebsocketConnection.Signaling
                             _udtConnectSocket.Dispose();
                         }
                     }
-                    ServerEndPoint = _serverNewEndPoint != null ? _serverNewEndPoint : _serverPublicEndPoint;
+                    ServerEndPoint = useLocal ? _serverLocalEndPoint : _serverNewEndPoint != null ? _serverNewEndPoint : _serverPublicEndPoint;
                     _isAccepted = true;
 
                     if (punchResult)
@@ -694,7 +700,7 @@ namespace WebsocketConnection.Signaling
                     {
                         //connect 完成, udt連線成功
                         ClosePunchTimer();
-                        ServerEndPoint = _serverNewEndPoint != null ? _serverNewEndPoint : _serverPublicEndPoint;
+                        ServerEndPoint = useLocal ? _serverLocalEndPoint : _serverNewEndPoint != null ? _serverNewEndPoint : _serverPublicEndPoint;
 
                         if (punchResult)
                         {

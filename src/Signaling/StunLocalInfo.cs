@@ -2,6 +2,7 @@ using LumiSoft.Net.STUN.Message;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -34,7 +35,7 @@ namespace WebsocketConnection.Signaling
                     return false;
                 }
                 var hostIP = Dns.GetHostAddresses(stunUrl);
-                string host = hostIP[0].ToString();
+                string host = hostIP.First(ip => ip.AddressFamily == AddressFamily.InterNetwork).ToString();
                 if (await CreateStunInfo(host, "3478").ConfigureAwait(false))
                 {
                     _localP2pInfo = new P2pInfo()
@@ -255,7 +256,9 @@ namespace WebsocketConnection.Signaling
 
         ~StunLocalInfo()
         {
-            Close(nameof(Finalize));
+            // The socket handed out in the P2pInfo belongs to whoever holds that P2pInfo.
+            if (_localP2pInfo == null)
+                Close(nameof(Finalize));
         }
     }
 }

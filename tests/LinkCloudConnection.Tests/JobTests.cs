@@ -140,6 +140,27 @@ namespace LinkCloudConnection.Tests
         }
 
         [Fact]
+        public void CreateWebsocket_TakesAnEndedSendersUnusedStunSocket_ForItsP2pPath()
+        {
+            NetworkEventHelper.Instance.NetworkChecker(true);
+            var unused = _link.Create(64, Guid.NewGuid().ToString("N"), "1234", true);
+            Assert.Equal(1, _link.Command(Cmd.CleanTask, 65, new JObject { ["RequestId"] = unused.RequestId }.ToString()).Result);
+            var stunInfos = (System.Collections.ICollection)_link.GetField("_stunLocalInfoList");
+            for (int i = 0; i < 100 && stunInfos.Count == 0; i++)
+                Thread.Sleep(100);
+            Assert.Equal(1, stunInfos.Count);
+
+            string wsTicket = Guid.NewGuid().ToString("N");
+            var sender = _link.Create(66, wsTicket, "1234", true);
+            Assert.Equal(0, stunInfos.Count);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            var receiver = _link.Create(67, wsTicket, "1234", false);
+            foreach (var peer in new[] { sender, receiver })
+                Assert.Equal((int)Socket_Type.Udt, (int)_link.WaitUpdate(peer.RequestId, u => Link.State(u) == (int)TaskState.CHANNEL_CONNECTED)["LocalSocketType"]);
+        }
+
+        [Fact]
         public void SignalingInfo_IsPostedThroughTheCloudApi_WhenTheSenderStartsTransfering()
         {
             var (sender, receiver) = _link.Pair();

@@ -98,9 +98,9 @@ namespace WebsocketConnection.Signaling.Security
             byte[] encrypted = new byte[0];
             try
             {
-                AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
-                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
+                using AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
+                using MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                using SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
                 var key = sha256.ComputeHash(Encoding.UTF8.GetBytes(cryptoKey));
                 var iv = md5.ComputeHash(Encoding.UTF8.GetBytes(cryptoKey));
                 aes.Key = key;
@@ -130,9 +130,9 @@ namespace WebsocketConnection.Signaling.Security
             byte[] decrypted = new byte[0];
             try
             {
-                AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
-                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
+                using AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
+                using MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                using SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
                 var key = sha256.ComputeHash(Encoding.UTF8.GetBytes(cryptoKey));
                 var iv = md5.ComputeHash(Encoding.UTF8.GetBytes(cryptoKey));
                 aes.Key = key;

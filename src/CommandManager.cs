@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -55,7 +56,7 @@ namespace WebsocketConnection
         private CancellationTokenSource serverPipe_cts = null;
 
         private Dictionary<ConnectionCommand, Func<NamedPipeServerStream, int, int, byte[], CancellationTokenSource, Task<bool>>> _cmdMap = null;
-        private Dictionary<ulong, FileTransferTask> _fileTransferReqsList = new Dictionary<ulong, FileTransferTask>();
+        private ConcurrentDictionary<ulong, FileTransferTask> _fileTransferReqsList = new ConcurrentDictionary<ulong, FileTransferTask>();
         private SemaphoreSlim _outgoingPipeLock = new SemaphoreSlim(1);
 
         private ObservableCollection<StunLocalInfo> _stunLocalInfoList = new ObservableCollection<StunLocalInfo>();
@@ -175,7 +176,7 @@ namespace WebsocketConnection
                     try
                     {
                         PipeSecurity safeSecur = new PipeSecurity();
-                        safeSecur.AddAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                        safeSecur.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                         safeSecur.AddAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-15-2-1"), PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
                         LogManager.Log("Start to create serverPipe", LogManager.LogLevel.Critical);
@@ -244,7 +245,7 @@ namespace WebsocketConnection
                                     LogManager.Log("serverPipe.ReadAsync() ...", LogManager.LogLevel.Critical);
 
                                 Array.Clear(recvHeader, 0, recvHeader.Length);
-                                await serverPipe.ReadAsync(recvHeader, 0, PipeHeaderLength, serverPipe_cts.Token);
+                                await ReadPipeAsync(serverPipe, recvHeader, PipeHeaderLength, serverPipe_cts.Token);
                                 if (!serverPipe.IsConnected)
                                 {
                                     serverPipe.Flush();
@@ -287,7 +288,7 @@ namespace WebsocketConnection
                                     packetBody = new byte[packetlen];
                                     try
                                     {
-                                        await serverPipe.ReadAsync(packetBody, 0, packetlen, serverPipe_cts.Token);
+                                        await ReadPipeAsync(serverPipe, packetBody, packetlen, serverPipe_cts.Token);
                                         if (!serverPipe.IsConnected)
                                         {
                                             serverPipe.Flush();
@@ -373,6 +374,18 @@ namespace WebsocketConnection
             TaskContinuationOptions.OnlyOnFaulted);
         }
 
+        /// <summary>
+        /// Reads until count bytes have arrived or the pipe is closed.
+        /// </summary>
+        private static async Task ReadPipeAsync(NamedPipeServerStream pipe, byte[] buffer, int count, CancellationToken token)
+        {
+            for (int read = 0, n; read < count; read += n)
+            {
+                if ((n = await pipe.ReadAsync(buffer, read, count - read, token)) == 0)
+                    break;
+            }
+        }
+
         private void StopPipeServer(NamedPipeServerStream pipeServer)
         {
             if (pipeServer != null)
@@ -417,11 +430,13 @@ namespace WebsocketConnection
         {
             try
             {
-                ServiceController service = new ServiceController("BRIVERIALinkNear");
-                if (service.Status == ServiceControllerStatus.Running)
-                    return true;
-                else
-                    return false;
+                using (ServiceController service = new ServiceController("BRIVERIALinkNear"))
+                {
+                    if (service.Status == ServiceControllerStatus.Running)
+                        return true;
+                    else
+                        return false;
+                }
             }
             catch (Exception ex)
             {
@@ -636,12 +651,15 @@ namespace WebsocketConnection
                         StunLocalInfo stunInfo = null;
                         P2pInfo localP2pInfo = null;
 
-                        if (_stunLocalInfoList.Count() > 0)
+                        lock (_stunLocalInfoList)
                         {
-                            localP2pInfo = _stunLocalInfoList[0].GetP2pInfo();
-                            _stunLocalInfoList.RemoveAt(0);
+                            if (_stunLocalInfoList.Count() > 0)
+                            {
+                                localP2pInfo = _stunLocalInfoList[0].GetP2pInfo();
+                                _stunLocalInfoList.RemoveAt(0);
+                            }
                         }
-                        else
+                        if (localP2pInfo == null)
                         {
                             await Task.Run(async () =>
                             {
@@ -755,13 +773,14 @@ namespace WebsocketConnection
                                 if (wSRelayConnector?.State != WebSocketState.Closed)
                                     wSRelayConnector?.Close();
                                 LogManager.Log($"Remove task requestId:{localDeviceInfo.requestId}");
-                                _fileTransferReqsList.Remove(localDeviceInfo.requestId);
+                                _fileTransferReqsList.TryRemove(localDeviceInfo.requestId, out _);
 
 
                                 if (localDeviceInfo.isSender && !new_task.P2pInfoUsed && stunInfo != null)
                                 {
                                     LogManager.Log("Add not used stun info");
-                                    _stunLocalInfoList.Add(stunInfo);
+                                    lock (_stunLocalInfoList)
+                                        _stunLocalInfoList.Add(stunInfo);
                                 }
 
                                 //  Active close request
@@ -797,7 +816,7 @@ namespace WebsocketConnection
                             }
                         };
 
-                        _fileTransferReqsList.Add(requestId, new_task);
+                        ((IDictionary<ulong, FileTransferTask>)_fileTransferReqsList).Add(requestId, new_task);
 
                         bool result = await wSRelayConnector.CreateWebSocketConnectionAsync(
                             wsServerUrl, deviceId, deviceModel, wsTicket);
@@ -1018,7 +1037,8 @@ namespace WebsocketConnection
                 }
             }
 
-            _stunLocalInfoList.Clear();
+            lock (_stunLocalInfoList)
+                _stunLocalInfoList.Clear();
         }
     }
 }

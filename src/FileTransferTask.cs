@@ -912,6 +912,7 @@ namespace WebsocketConnection
                                             }
                                             catch (Exception ex)
                                             {
+                                                _signaling_sem.Release();
                                                 LogManager.Log(string.Format("ControlMessageHandler() -> Error occurs. {0}, {1}", ex, ex.StackTrace), LogManager.LogLevel.Exception);
                                             }
 
@@ -1092,6 +1093,7 @@ namespace WebsocketConnection
                     _signalingSender.Close("CreateSignalingSender");
                     _signalingSender = null;
                 }
+                _signaling_sem.Release();
                 rtnValue = false;
             }
             return rtnValue;
@@ -1127,7 +1129,8 @@ namespace WebsocketConnection
                     content.Add("p2pInfo", p2pInfo);
 
                     P2pInfoUsed = true;
-                    _signalingSender.P2pInfoUsed = true;
+                    if (_signalingSender != null)
+                        _signalingSender.P2pInfoUsed = true;
                 }
 
                 if (_localDeviceInfo.wifidirecTcpport != 0 && _localDeviceInfo.functionType != (int)FunctionalityType.WiFiDirectOnly)

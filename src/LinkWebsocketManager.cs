@@ -75,7 +75,7 @@ namespace WebsocketConnection
                     LogManager.Log("Not pass modules check", LogManager.LogLevel.Critical);
                     // Reached only when a module is missing or fails WinVerifyTrust;
                     // CommandManager is never started in that case.
-                    Program.Stop(0);
+                    Program.Stop(1);
                 }
             }
             catch (Exception e)

@@ -140,6 +140,19 @@ namespace LinkCloudConnection.Tests
         }
 
         [Fact]
+        public void SendStartSendType_WebSocketBeforeThePeerJoins_StillSendsTheDeviceAttributes()
+        {
+            string wsTicket = Guid.NewGuid().ToString("N");
+            var sender = _link.Create(61, wsTicket, "1234", true);
+            var request = new JObject { ["RequestId"] = sender.RequestId, ["StartSendType"] = (int)Socket_Type.WebSocket, ["wifidirectFailReason"] = 0 };
+            Assert.Equal(1, _link.Command(Cmd.SendStartSendType, 62, request.ToString()).Result);
+
+            // The receiver opens its local connection once the sender's attributes have arrived.
+            var receiver = _link.Create(63, wsTicket, "1234", false);
+            Assert.True(receiver.Listener.AcceptTcpClientAsync().Wait(20000));
+        }
+
+        [Fact]
         public void CreateWebsocket_TakesAnEndedSendersUnusedStunSocket_ForItsP2pPath()
         {
             NetworkEventHelper.Instance.NetworkChecker(true);

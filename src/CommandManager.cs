@@ -626,7 +626,7 @@ namespace WebsocketConnection
                         {
                             if (_fileTransferReqsList[requestId]._localDeviceInfo.pairCode == localDeviceInfo.pairCode)
                             {
-                                if (_fileTransferReqsList[requestId].TaskCurrentState == 3)
+                                if (_fileTransferReqsList[requestId].TaskCurrentState == (int)Task_State.Inited)
                                 {
                                     _fileTransferReqsList[requestId]._localDeviceInfo = localDeviceInfo;
                                     uPostReplyResult = 1;

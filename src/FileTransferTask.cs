@@ -1110,8 +1110,8 @@ namespace WebsocketConnection
             {
                 JObject content = new JObject();
                 content.Add("deviceName", _localDeviceInfo.deviceName);
-                content.Add("devicePlatform", 1);
-                content.Add("deviceType", 3);
+                content.Add("devicePlatform", (int)Platform_Type.PlatformTypeWindows);
+                content.Add("deviceType", (int)Device_Type.DeviceTypeLaptop);
                 content.Add("deviceId", _localDeviceInfo.deviceId);
                 content.Add("modelName", _localDeviceInfo.deviceModel);
 

@@ -48,7 +48,7 @@ namespace WebsocketConnection.Signaling
         public P2pInfo()
         {
             this.socket = null;
-            this.natType = 255;
+            this.natType = (int)STUN_NatType.None;
             this.publicIP = string.Empty;
             this.publicPort = 0;
             this.localIP = string.Empty;

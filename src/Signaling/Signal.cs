@@ -142,7 +142,7 @@ namespace WebsocketConnection.Signaling
 		private string _modelName = string.Empty;
 
 		[ProtoMember(2)]
-		public int OS { get; set; } = 255;
+		public int OS { get; set; } = (int)Signal_OS.None;
 
 		[ProtoMember(3)]
 		public string OSVersion
@@ -205,13 +205,13 @@ namespace WebsocketConnection.Signaling
 		private string _appVersion = string.Empty;
 
 		[ProtoMember(6)]
-		public int ConnectionMethod { get; set; } = 255;
+		public int ConnectionMethod { get; set; } = (int)Signal_ConnectionMethod.None;
 
 		[ProtoMember(7)]
 		public string SenderDeviceId { get; set; } = string.Empty;
 
 		[ProtoMember(8)]
-		public int SenderNatType { get; set; } = 255;
+		public int SenderNatType { get; set; } = (int)STUN_NatType.None;
 
 		[ProtoMember(9)]
 		public int SenderNICount { get; set; } = 0;
@@ -220,7 +220,7 @@ namespace WebsocketConnection.Signaling
 		public string ReceiverDeviceId { get; set; } = string.Empty;
 
 		[ProtoMember(11)]
-		public int ReceiverNatType { get; set; } = 255;
+		public int ReceiverNatType { get; set; } = (int)STUN_NatType.None;
 
 		[ProtoMember(12)]
 		public int ReceiverNICount { get; set; } = 0;
@@ -251,7 +251,7 @@ namespace WebsocketConnection.Signaling
 		public string RecordID { get; set; } = string.Empty;
 
 		[ProtoMember(20)]
-		public int Recorder { get; set; } = 255;
+		public int Recorder { get; set; } = (int)Recoder_Type.None;
 
 		[ProtoMember(21)]
 		public long udtConnectTime { get; set; } = 0;

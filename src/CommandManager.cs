@@ -507,10 +507,10 @@ namespace WebsocketConnection
                 header.Add((byte)PacketType.Reply);
                 header.Add(PipeCmdVersion);
                 header.Add((byte)result);
-                header.AddRange(BitConverter.GetBytes((int)ticket));
+                header.AddRange(BitConverter.GetBytes(ticket));
                 int reply_len = (reply == null ? 0 : reply.Length);
                 header.AddRange(BitConverter.GetBytes(reply_len));
-                header.AddRange(BitConverter.GetBytes((int)cpid));
+                header.AddRange(BitConverter.GetBytes(cpid));
             }
             catch (Exception ex)
             {
@@ -549,10 +549,10 @@ namespace WebsocketConnection
                 header.Add((byte)PacketType.UpdateInfo);
                 header.Add(PipeCmdVersion);
                 header.Add((byte)result);
-                header.AddRange(BitConverter.GetBytes((int)ticket));
+                header.AddRange(BitConverter.GetBytes(ticket));
                 int reply_len = (reply == null ? 0 : reply.Length);
                 header.AddRange(BitConverter.GetBytes(reply_len));
-                header.AddRange(BitConverter.GetBytes((int)cpid));
+                header.AddRange(BitConverter.GetBytes(cpid));
             }
             catch (Exception ex)
             {
@@ -756,7 +756,7 @@ namespace WebsocketConnection
 
                                     var replyJSON = JsonSerializerRelay.ToJSON(updateInfo);
                                     var reply = Encoding.UTF8.GetBytes(replyJSON);
-                                    await UpdateInfoCommand(replyPipe, 0, ticket, (uint)1, reply, serverPipe_cts);
+                                    await UpdateInfoCommand(replyPipe, 0, ticket, 1, reply, serverPipe_cts);
                                 }
                                 catch (Exception ex)
                                 {
@@ -808,7 +808,7 @@ namespace WebsocketConnection
                                 LogManager.Log($"Send UpdateInfoCommand, CloseTask", LogManager.LogLevel.Critical);
                                 var replyJSON = JsonSerializerRelay.ToJSON(updateInfo);
                                 var reply = Encoding.UTF8.GetBytes(replyJSON);
-                                await UpdateInfoCommand(replyPipe, 0, ticket, (uint)1, reply, serverPipe_cts);
+                                await UpdateInfoCommand(replyPipe, 0, ticket, 1, reply, serverPipe_cts);
                             }
                             catch (Exception ex)
                             {

@@ -106,12 +106,11 @@ namespace WebsocketConnection.Signaling.Security
                 aes.Key = key;
                 aes.IV = iv;
 
-                byte[] dataByteArray = source;
                 using (MemoryStream ms = new MemoryStream())
                 {
                     using (CryptoStream cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        cs.Write(dataByteArray, 0, dataByteArray.Length);
+                        cs.Write(source, 0, source.Length);
                         cs.FlushFinalBlock();
                         encrypted = ms.ToArray();
                     }
@@ -138,12 +137,11 @@ namespace WebsocketConnection.Signaling.Security
                 aes.Key = key;
                 aes.IV = iv;
 
-                byte[] dataByteArray = source;
                 using (MemoryStream ms = new MemoryStream())
                 {
                     using (CryptoStream cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write))
                     {
-                        cs.Write(dataByteArray, 0, dataByteArray.Length);
+                        cs.Write(source, 0, source.Length);
                         cs.FlushFinalBlock();
                         decrypted = ms.ToArray();
                     }

@@ -307,7 +307,7 @@ namespace WebsocketConnection
 
                                 if (_cmdMap.ContainsKey(cmd))
                                 {
-                                    Task _task = Task.Run(async () =>
+                                    Task task = Task.Run(async () =>
                                     {
                                         try
                                         {
@@ -318,7 +318,7 @@ namespace WebsocketConnection
                                             LogManager.Log($"Exception: {ex.Message}", LogManager.LogLevel.Exception);
                                         }
                                     });
-                                    tasksPool.Add(_task);
+                                    tasksPool.Add(task);
                                 }
                                 else
                                 {
@@ -700,10 +700,10 @@ namespace WebsocketConnection
                             });
                         }
 
-                        var wSRelayConnector = new WebSocketRelayConnector();
-                        var proxyChannel = new SocketProxyChannel(wSRelayConnector);
-                        var __serverURL = _isCN ? _cnServerURL : _wwServerURL;
-                        var new_task = new FileTransferTask(localDeviceInfo, __serverURL,
+                        var wsRelayConnector = new WebSocketRelayConnector();
+                        var proxyChannel = new SocketProxyChannel(wsRelayConnector);
+                        var serverURL = _isCN ? _cnServerURL : _wwServerURL;
+                        var new_task = new FileTransferTask(localDeviceInfo, serverURL,
                             localP2pInfo, proxyChannel, 256 * 1024);
 
                         new_task.TaskStateChanged += async (s, e) =>
@@ -770,8 +770,8 @@ namespace WebsocketConnection
                             try
                             {
                                 proxyChannel?.Dispose();
-                                if (wSRelayConnector?.State != WebSocketState.Closed)
-                                    wSRelayConnector?.Close();
+                                if (wsRelayConnector?.State != WebSocketState.Closed)
+                                    wsRelayConnector?.Close();
                                 LogManager.Log($"Remove task requestId:{localDeviceInfo.requestId}");
                                 _fileTransferReqsList.TryRemove(localDeviceInfo.requestId, out _);
 
@@ -818,7 +818,7 @@ namespace WebsocketConnection
 
                         ((IDictionary<ulong, FileTransferTask>)_fileTransferReqsList).Add(requestId, new_task);
 
-                        bool result = await wSRelayConnector.CreateWebSocketConnectionAsync(
+                        bool result = await wsRelayConnector.CreateWebSocketConnectionAsync(
                             wsServerUrl, deviceId, deviceModel, wsTicket);
 
                         new_task.Init();
@@ -993,10 +993,10 @@ namespace WebsocketConnection
             var url = "";
             try
             {
-                var _URL = _isCN ? _cnServerURL : _wwServerURL;
+                var serverURL = _isCN ? _cnServerURL : _wwServerURL;
                 JObject jObject = new JObject
                 {
-                    ["CmdUrl"] = $"{_URL}/wscmd/stunserver"
+                    ["CmdUrl"] = $"{serverURL}/wscmd/stunserver"
                 };
 
                 var stunServerJson = DLLMethodManager.BRIVERIADisposableBindCMD((int)DLLMethodManager.DisposableBindCommand.GetStunServer, jObject.ToString(Formatting.None));

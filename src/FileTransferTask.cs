@@ -688,8 +688,8 @@ namespace WebsocketConnection
                         content.Add("failReason", _p2pReasonCollection.Fail);
                         // A DevicePlatform that does not parse gives 0, which counts as not Mac,
                         // so the Wi-Fi Direct reason is included.
-                        int.TryParse(_targetDeviceInfo.DevicePlatform, out int DevicePlatform);
-                        if (DevicePlatform != DeviceCategory.Mac) {
+                        int.TryParse(_targetDeviceInfo.DevicePlatform, out int devicePlatform);
+                        if (devicePlatform != DeviceCategory.Mac) {
                             content.Add("failWifiDirectReason", wifidirectFailReason);
                         }
                         //tell target start ws send

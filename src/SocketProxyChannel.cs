@@ -53,10 +53,10 @@ namespace WebsocketConnection
             }
             catch (Exception ex)
             {
-                LogManager.Log($"Dispose() -> Error occurs. {ex }", LogManager.LogLevel.Critical, nameof(Dispose), 53);
+                LogManager.Log($"Dispose() -> Error occurs. {ex}", LogManager.LogLevel.Critical);
             }
 
-            LogManager.Log("Dispose() -> Relay proxy channel is disposed.", LogManager.LogLevel.Always, nameof(Dispose), 56);
+            LogManager.Log("Dispose() -> Relay proxy channel is disposed.", LogManager.LogLevel.Always);
 
             try
             {
@@ -67,7 +67,7 @@ namespace WebsocketConnection
             catch (Exception ex)
             {
                 LogManager.Log("SocketProxyChannel - Exception: " + ex.Message,
-                    LogManager.LogLevel.Exception, nameof(Dispose), 64);
+                    LogManager.LogLevel.Exception);
             }
         }
 
@@ -104,7 +104,7 @@ namespace WebsocketConnection
             {
                 // A failed send is logged and disposes the channel instead of reaching the caller.
                 // The task still completes, and the next call throws ObjectDisposedException.
-                LogManager.Log($"SendAsync() -> Error occurs. {ex}", LogManager.LogLevel.Critical, nameof(SendAsync), 99);
+                LogManager.Log($"SendAsync() -> Error occurs. {ex}", LogManager.LogLevel.Critical);
                 Dispose();
             }
         }
@@ -124,7 +124,7 @@ namespace WebsocketConnection
             }
             catch (Exception ex)
             {
-                LogManager.Log($"SendAsync() -> Error occurs. {ex}", LogManager.LogLevel.Critical, nameof(SendAsync), 118);
+                LogManager.Log($"SendAsync() -> Error occurs. {ex}", LogManager.LogLevel.Critical);
                 Dispose();
             }
         }
@@ -142,7 +142,7 @@ namespace WebsocketConnection
             }
             catch (Exception ex)
             {
-                LogManager.Log($"SendAsync() -> Error occurs. {ex}", LogManager.LogLevel.Critical, nameof(SendMessageAsync), 137);
+                LogManager.Log($"SendAsync() -> Error occurs. {ex}", LogManager.LogLevel.Critical);
                 Dispose();
             }
         }
@@ -168,7 +168,7 @@ namespace WebsocketConnection
                 else if (e.Data.Type == WebSocketMessageType.Close)
                 {
                     LogManager.Log($"OnWebSocketRelayDataReceived() -> WebSocketMessageType.Close",
-                        LogManager.LogLevel.Critical, nameof(OnWebSocketRelayDataReceived), 161);
+                        LogManager.LogLevel.Critical);
                     Dispose();
                 }
             }
@@ -176,7 +176,7 @@ namespace WebsocketConnection
             {
                 // Exceptions, including those from OnReceivedMessage subscribers, are logged and
                 // not rethrown to the relay.
-                LogManager.Log($"OnWebSocketRelayDataReceived() -> {ex}", LogManager.LogLevel.Critical, nameof(OnWebSocketRelayDataReceived), 167);
+                LogManager.Log($"OnWebSocketRelayDataReceived() -> {ex}", LogManager.LogLevel.Critical);
             }
         }
     }

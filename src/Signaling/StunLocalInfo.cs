@@ -30,7 +30,7 @@ namespace WebsocketConnection.Signaling
             {
                 if (string.IsNullOrEmpty(stunUrl))
                 {
-                    LogManager.Log("StunLocalInfo - Stun Server is null", LogManager.LogLevel.Critical, nameof(Create), 40);
+                    LogManager.Log("StunLocalInfo - Stun Server is null", LogManager.LogLevel.Critical);
                     _localP2pInfo = null;
                     return false;
                 }
@@ -53,13 +53,13 @@ namespace WebsocketConnection.Signaling
                 }
                 else
                 {
-                    LogManager.Log("StunLocalInfo - Create failed", LogManager.LogLevel.Critical, nameof(Create), 71);
+                    LogManager.Log("StunLocalInfo - Create failed", LogManager.LogLevel.Critical);
                     _localP2pInfo = null;
                 }
             }
             catch (Exception e)
             {
-                LogManager.Log("Exception: " + e.Message + ", StackTrace: " + e.StackTrace, LogManager.LogLevel.Exception, nameof(Create), 77);
+                LogManager.Log("Exception: " + e.Message + ", StackTrace: " + e.StackTrace, LogManager.LogLevel.Exception);
                 _localP2pInfo = null;
             }
             return false;
@@ -78,7 +78,7 @@ namespace WebsocketConnection.Signaling
                     _localEndPoint = new IPEndPoint(ipc[0], Convert.ToInt32(_socket.LocalEndPoint.ToString().Split(':')[1]));
                 else
                 {
-                    LogManager.Log("StunLocalInfo - No local endpoint", LogManager.LogLevel.Critical, nameof(CreateStunInfo), 105);
+                    LogManager.Log("StunLocalInfo - No local endpoint", LogManager.LogLevel.Critical);
                     _localEndPoint = null;
                 }
 
@@ -89,7 +89,7 @@ namespace WebsocketConnection.Signaling
                 }
                 catch (Exception e)
                 {
-                    LogManager.Log("Exception: " + e.Message + ", StackTrace: " + e.StackTrace, LogManager.LogLevel.Exception, nameof(CreateStunInfo), 120);
+                    LogManager.Log("Exception: " + e.Message + ", StackTrace: " + e.StackTrace, LogManager.LogLevel.Exception);
                 }
 
                 await Task.Factory.StartNew(() =>
@@ -101,7 +101,7 @@ namespace WebsocketConnection.Signaling
                         _publicEndPoint = GetMappedPublicEP(stunServerHost, Convert.ToInt32(stunServerPort), _socket);
                         _natType = STUN_NatType.None;  // Disable to get NAT type.
                         sw.Stop();
-                        LogManager.Log($"StunLocalInfo - Stun query time: {sw.ElapsedMilliseconds} ms", LogManager.LogLevel.Always, nameof(CreateStunInfo), 133);
+                        LogManager.Log($"StunLocalInfo - Stun query time: {sw.ElapsedMilliseconds} ms", LogManager.LogLevel.Always);
                         retry++;
                     } while (retry < 3 && _publicEndPoint == null);
                 }).ConfigureAwait(false);
@@ -112,7 +112,7 @@ namespace WebsocketConnection.Signaling
                 }
                 else
                 {
-                    LogManager.Log("StunLocalInfo - Stun server Error", LogManager.LogLevel.Critical, nameof(CreateStunInfo), 146);
+                    LogManager.Log("StunLocalInfo - Stun server Error", LogManager.LogLevel.Critical);
                     if (_localEndPoint != null)
                     {
                         return true;
@@ -126,7 +126,7 @@ namespace WebsocketConnection.Signaling
             }
             catch (Exception e)
             {
-                LogManager.Log("Exception: " + e.Message + ", StackTrace: " + e.StackTrace, LogManager.LogLevel.Exception, nameof(CreateStunInfo), 160);
+                LogManager.Log("Exception: " + e.Message + ", StackTrace: " + e.StackTrace, LogManager.LogLevel.Exception);
                 Close(nameof(CreateStunInfo));
                 return false;
             }
@@ -169,7 +169,7 @@ namespace WebsocketConnection.Signaling
                     1000);
                 if (response == null)
                 {
-                    LogManager.Log("Failed to STUN public IP address. STUN server name is invalid or firewall blocks STUN.", LogManager.LogLevel.Always, nameof(GetMappedPublicEP), 203);
+                    LogManager.Log("Failed to STUN public IP address. STUN server name is invalid or firewall blocks STUN.", LogManager.LogLevel.Always);
                     return null;
                 }
 

@@ -72,7 +72,7 @@ namespace WebsocketConnection.Signaling.Security
             }
             catch (Exception ex)
             {
-                LogManager.Log("[ConvertToUNSecureString] Exception: " + ex.Message, LogManager.LogLevel.Exception, nameof(ConvertToUNSecureString), 68);
+                LogManager.Log("[ConvertToUNSecureString] Exception: " + ex.Message, LogManager.LogLevel.Exception);
                 return string.Empty;
             }
             finally
@@ -118,7 +118,7 @@ namespace WebsocketConnection.Signaling.Security
             }
             catch (Exception e)
             {
-                LogManager.Log("[AESEncrypt] Exception: " + e.Message, LogManager.LogLevel.Exception, nameof(AESEncrypt), 117);
+                LogManager.Log("[AESEncrypt] Exception: " + e.Message, LogManager.LogLevel.Exception);
             }
 
             return encrypted;
@@ -149,7 +149,7 @@ namespace WebsocketConnection.Signaling.Security
             }
             catch (Exception e)
             {
-                LogManager.Log("[AESDecrypt] Exception: " + e.Message, LogManager.LogLevel.Exception, nameof(AESDecrypt), 149);
+                LogManager.Log("[AESDecrypt] Exception: " + e.Message, LogManager.LogLevel.Exception);
             }
 
             return decrypted;

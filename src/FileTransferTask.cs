@@ -1182,7 +1182,7 @@ namespace WebsocketConnection
                 LogManager.Log("SendSignalinginfo [" + response + "]", LogManager.LogLevel.Always);
 
                 // A response that is not JSON throws here and is only logged.
-                JObject response_jobj = JObject.Parse(response);
+                JObject.Parse(response);
             }
             catch (System.Exception ex)
             {

@@ -90,7 +90,7 @@ namespace WebsocketConnection
             // than "0" enables debug logging.
             if (nLength > 1 && args[0] == "/d")
             {
-                GlobalVariable.isDebugLog = args[1] == "0" ? false : true;
+                GlobalVariable.isDebugLog = args[1] != "0";
                 LogManager.Log(string.Format("GetInfoFromArg - isDebugLog:{0}", GlobalVariable.isDebugLog), LogManager.LogLevel.Critical);
             }
             // The region switch is read only at positions three and four, so it needs the debug

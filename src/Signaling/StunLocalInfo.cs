@@ -189,7 +189,7 @@ namespace WebsocketConnection.Signaling
                     if (socket.Poll(1, SelectMode.SelectRead))
                     {
                         byte[] buffer = new byte[512];
-                        int nReceived = socket.Receive(buffer);
+                        socket.Receive(buffer);
                     }
                 }
             }

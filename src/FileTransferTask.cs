@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 using WebsocketConnection.Signaling;
+using WebsocketConnection.Signaling.DataCollection;
 
 namespace WebsocketConnection
 {
@@ -22,9 +23,9 @@ namespace WebsocketConnection
         /// first StartSendTypeAsync call.
         /// </summary>
         private int _taskSendStart;
-        private WebsocketConnection.Signaling.P2pInfo _p2pInfo;
-        private WebsocketConnection.Signaling.P2pInfo _targetP2pInfo;
-        private WebsocketConnection.Signaling.SignalingSender _signalingSender;
+        private P2pInfo _p2pInfo;
+        private P2pInfo _targetP2pInfo;
+        private SignalingSender _signalingSender;
         private int _p2pTargetFailReason;
 
         public event EventHandler TaskStateChanged;
@@ -59,7 +60,7 @@ namespace WebsocketConnection
         /// <summary>
         /// Shared with the signaling sender; failure reasons accumulate as OR-ed bits.
         /// </summary>
-        WebsocketConnection.Signaling.DataCollection.ReasonCollection _p2pReasonCollection = new WebsocketConnection.Signaling.DataCollection.ReasonCollection();
+        ReasonCollection _p2pReasonCollection = new ReasonCollection();
 
         private int _wifiDirecLocalFailReason = 0;
         public int _wifiDirectTargetFailReason = 0;
@@ -67,7 +68,7 @@ namespace WebsocketConnection
         /// _p2pInfo must be assigned before CreateSignalingSender; with null it returns false and
         /// no sender exists. A null or empty serverUrl keeps the default URL.
         /// </summary>
-        public FileTransferTask(LocalDeviceInfo localDeviceInfo, string serverUrl, WebsocketConnection.Signaling.P2pInfo localP2pInfo, SocketProxyChannel proxy, int bufferSize = 8192)
+        public FileTransferTask(LocalDeviceInfo localDeviceInfo, string serverUrl, P2pInfo localP2pInfo, SocketProxyChannel proxy, int bufferSize = 8192)
         {
             if (!String.IsNullOrEmpty(serverUrl))
             {
@@ -178,7 +179,7 @@ namespace WebsocketConnection
                                         GlobalVariable.isDebugLog), LogManager.LogLevel.Critical);
                                     // Missing local or peer P2P info is reported as Unknown.
                                     // ConnectionMethod is P2P exactly when a UDT channel exists.
-                                    WebsocketConnection.Signaling.SignalingInfo signalingInfo = new Signaling.SignalingInfo
+                                    SignalingInfo signalingInfo = new SignalingInfo
                                     {
                                         ModelName = _localDeviceInfo.deviceModel,
                                         OS = (int)Signal_OS.Android,
@@ -870,7 +871,7 @@ namespace WebsocketConnection
                                     if (((JObject)jtoken_peerMessage).ContainsKey("p2pInfo"))
                                     {
                                         string p2pinfoStr = ((JObject)jtoken_peerMessage).Property("p2pInfo").Value.ToString();
-                                        _targetP2pInfo = JsonSerializerRelay.DeserializeJSon<Signaling.P2pInfo>(p2pinfoStr);
+                                        _targetP2pInfo = JsonSerializerRelay.DeserializeJSon<P2pInfo>(p2pinfoStr);
                                         if (GlobalVariable.isDebugLog)
                                         {
                                             JToken loggedTargetP2pInfo = ((JObject)jtoken_peerMessage).Property("p2pInfo").Value.DeepClone();
@@ -1051,8 +1052,8 @@ namespace WebsocketConnection
                 _signaling_sem.Wait();
                 if (_signalingSender != null)
                 {
-                    if (_signalingSender.Status == WebsocketConnection.Signaling.SignalingSender.SenderStatus.Start ||
-                        _signalingSender.Status == WebsocketConnection.Signaling.SignalingSender.SenderStatus.Create)
+                    if (_signalingSender.Status == SignalingSender.SenderStatus.Start ||
+                        _signalingSender.Status == SignalingSender.SenderStatus.Create)
                     {
                         bool isConnected = _signalingSender.IsConnected;
                         _signaling_sem.Release();
@@ -1061,7 +1062,7 @@ namespace WebsocketConnection
                 }
                 else
                 {
-                    _signalingSender = new WebsocketConnection.Signaling.SignalingSender();
+                    _signalingSender = new SignalingSender();
                 }
 
                 if (_signalingSender.Create(_p2pInfo, _p2pReasonCollection))

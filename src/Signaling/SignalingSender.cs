@@ -78,7 +78,7 @@ namespace WebsocketConnection.Signaling
         /// <summary>
         /// 與Signaling服務端進行holepunch成功後的endpoint
         /// </summary>
-        public System.Net.IPEndPoint ServerEndPoint { get; private set; }
+        public IPEndPoint ServerEndPoint { get; private set; }
         public SenderStatus Status 
         { 
             get => _status; 
@@ -401,7 +401,7 @@ namespace WebsocketConnection.Signaling
             }
 
             _socket.EnableBroadcast = true;
-            _socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Broadcast, true);
+            _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, true);
             _localPunchTimer = new System.Timers.Timer();
             _localPunchTimer.Interval = _punchInterval;
             _localPunchTimer.Elapsed -= PunchLocalHandler;

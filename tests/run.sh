@@ -13,8 +13,10 @@ dotnet build tests/LinkCloudConnection.Tests -v q -nologo
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: *//')
 results=$(mktemp)
 status=0
+# One app domain: unloading a second one finalizes the program's live objects after the console's
+# own stream, and a finalizer that logs then fails the run.
 LD_LIBRARY_PATH="$root/stubs/native" mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-  tests/LinkCloudConnection.Tests/bin/Debug/LinkCloudConnection.Tests.dll -noshadow -xml "$results" \
+  tests/LinkCloudConnection.Tests/bin/Debug/LinkCloudConnection.Tests.dll -noshadow -appdomains denied -xml "$results" \
   | grep -v '^<CloudConnection/' || status=$?
 summary=$(grep -o '<assembly [^>]*>' "$results" | head -1)
 count() { echo "$summary" | grep -o " $1=\"[0-9]*\"" | grep -o '[0-9]*'; }
